@@ -651,4 +651,89 @@ namespace LordaRio
             return root;
         }
     }
+
+    /// <summary>
+    /// Added to each present by PresentPrefabBuilder: it puts the treat visual under the present,
+    /// where PresentInteraction looks for the Animator.
+    /// </summary>
+    internal sealed class PresentVisualBinder : MonoBehaviour
+    {
+        private void Awake()
+        {
+            GameObject prefab = PresentAssetLoader.LoadTreatPrefab();
+            // Without the bundle the present keeps its collider and can still be opened, unseen.
+            if (!prefab)
+            {
+                LordaRioPlugin.Log.LogWarning("Treat prefab not found; the present has no visual.");
+                return;
+            }
+            Instantiate(prefab, transform.position, transform.rotation, transform);
+        }
+    }
+
+    /// <summary>
+    /// The host's side, also taken offline: where a level's presents stand and what an opened
+    /// present gives. Clients learn both only through the router's events.
+    /// </summary>
+    internal static class PresentSpawner
+    {
+        /// <summary>
+        /// How many path points nearest the truck SkipStartRoom leaves out, since they lie in the
+        /// start room.
+        /// </summary>
+        private const int StartRoomPoints = 3;
+
+        internal static void HostSpawnPresents()
+        {
+            LevelGenerator level = LevelGenerator.Instance;
+            System.Collections.Generic.List<LevelPoint> points = level.LevelPathPoints.Where(p => p).ToList();
+            if (LordaRioPlugin.SkipStartRoom.Value && level.LevelPathTruck)
+            {
+                Vector3 truck = level.LevelPathTruck.transform.position;
+                points = points.OrderBy(p => Vector3.Distance(p.transform.position, truck)).Skip(StartRoomPoints).ToList();
+            }
+            int count = Math.Min(UnityEngine.Random.Range(LordaRioPlugin.MinPresents.Value, LordaRioPlugin.MaxPresents.Value + 1), points.Count);
+            for (int i = 0; i < count; i++)
+            {
+                // A partial shuffle: the point picked is swapped out of the rest, so no two
+                // presents share a point.
+                int pick = UnityEngine.Random.Range(i, points.Count);
+                Vector3 position = points[pick].transform.position;
+                points[pick] = points[i];
+                string id = Guid.NewGuid().ToString("N");
+                Quaternion rotation = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up);
+                PresentEventRouter.CreateLocalPresent(id, position, rotation);
+                PresentEventRouter.Raise(PresentEventRouter.Ev.Create, new object[] { id, position, rotation }, ReceiverGroup.Others);
+            }
+        }
+
+        internal static void HostResolveInteraction(string id, Vector3 position)
+        {
+            // The present is removed before anything else, so a second request for it finds
+            // nothing and resolves nothing.
+            if (!PresentEventRouter.TryLocate(id, out _)) return;
+            PresentEventRouter.LocalDestroy(id);
+            PresentEventRouter.Raise(PresentEventRouter.Ev.Destroy, id, ReceiverGroup.Others);
+            if (UnityEngine.Random.value < LordaRioPlugin.ExplosionChance.Value)
+            {
+                PresentEventRouter.Raise(PresentEventRouter.Ev.ExplodeFX, position, ReceiverGroup.All);
+                return;
+            }
+            PresentEventRouter.Raise(PresentEventRouter.Ev.TreatFX, position, ReceiverGroup.All);
+            GameObject[] loot = RunManager.instance.levelCurrent.ValuablePresets
+                .SelectMany(v => v.tiny.Concat(v.small)).Where(p => p).ToArray();
+            int drops = UnityEngine.Random.Range(LordaRioPlugin.MinSpawnItems.Value, LordaRioPlugin.MaxSpawnItems.Value + 1);
+            for (int i = 0; i < drops && loot.Length > 0; i++)
+            {
+                GameObject prefab = loot[UnityEngine.Random.Range(0, loot.Length)];
+                Vector3 at = position + Vector3.up * 0.5f;
+                // In a room the drop must be a room object so every client has it; PUN finds it
+                // by its resource path.
+                if (PhotonNetwork.InRoom)
+                    PhotonNetwork.InstantiateRoomObject("Valuables/" + prefab.name, at, Quaternion.identity);
+                else
+                    UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            }
+        }
+    }
 }
