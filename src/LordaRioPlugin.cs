@@ -723,10 +723,10 @@ namespace LordaRio
             GameObject[] loot = RunManager.instance.levelCurrent.ValuablePresets
                 .SelectMany(v => v.tiny.Concat(v.small)).Where(p => p).ToArray();
             int drops = UnityEngine.Random.Range(LordaRioPlugin.MinSpawnItems.Value, LordaRioPlugin.MaxSpawnItems.Value + 1);
+            Vector3 at = position + Vector3.up * 0.5f;
             for (int i = 0; i < drops && loot.Length > 0; i++)
             {
                 GameObject prefab = loot[UnityEngine.Random.Range(0, loot.Length)];
-                Vector3 at = position + Vector3.up * 0.5f;
                 // In a room the drop must be a room object so every client has it; PUN finds it
                 // by its resource path.
                 if (PhotonNetwork.InRoom)
