@@ -161,7 +161,7 @@ namespace LordaRio
         {
             generator = null;
             Active.Clear();
-            RemoveCallbackHooked();
+            RemoveCallbackHook();
         }
 
         public void OnEvent(EventData photonEvent)
@@ -292,7 +292,7 @@ namespace LordaRio
             if (!ReferenceEquals(generator, current))
             {
                 Active.Clear();
-                RemoveCallbackHooked();
+                RemoveCallbackHook();
                 generator = current;
                 readyAt = 0f;
                 spawned = false;
@@ -331,7 +331,7 @@ namespace LordaRio
             }
         }
 
-        private void RemoveCallbackHooked()
+        private void RemoveCallbackHook()
         {
             if (callbackHooked)
             {
