@@ -236,8 +236,7 @@ namespace LordaRio
                 // An id that is already present is ignored, so a repeated Create (for example the
                 // host's own broadcast echo) never builds a second copy.
                 if (Active.ContainsKey(id)) return;
-                GameObject present = PresentPrefabBuilder.Build(id, position, rotation);
-                Active[id] = present;
+                Active[id] = PresentPrefabBuilder.Build(id, position, rotation);
             }
             catch
             {
